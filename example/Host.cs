@@ -85,6 +85,10 @@ namespace SortAndSearchExample
                 case "close": Gui.Hide(); break;
                 case "click":
                     Button button = Visible<Button>(args[0]);
+                    // A shown overlay stretched over the button takes the click, as it would on screen.
+                    Button overlay = button.transform.Children().Select(c => c.GetComponent<Button>())
+                        .LastOrDefault(b => b != null && b.gameObject.activeSelf && ((RectTransform)b.transform).anchorMax == Vector2.one);
+                    button = overlay ?? button;
                     if (!button.interactable) output.Add($"{args[0]} is not clickable now.");
                     else button.onClick.Invoke();
                     break;
@@ -207,7 +211,7 @@ namespace SortAndSearchExample
             ?? throw new KeyNotFoundException($"no visible {name}");
 
         private static T Named<T>(string name) where T : Component =>
-            UnityEngine.Object.FindObjectsOfType<T>().FirstOrDefault(c => ("/" + PathOf(c.transform)).EndsWith("/" + name));
+            UnityEngine.Object.FindObjectsOfType<T>(true).FirstOrDefault(c => ("/" + PathOf(c.transform)).EndsWith("/" + name));
 
         private static string Plain(string rich) => Regex.Replace(rich ?? "", "<[^>]*>", "");
         private static string Label(string path) => Plain(Named<TMP_Text>(path)?.text);

@@ -152,6 +152,7 @@ namespace UnityEngine
         internal static readonly HashSet<KeyCode> Pressed = new HashSet<KeyCode>();
         public static bool GetKey(KeyCode key) => Held.Contains(key) || Pressed.Contains(key);
         public static bool GetKeyDown(KeyCode key) => Pressed.Contains(key);
+        public static bool anyKeyDown => Pressed.Count > 0;
     }
 
     /// <summary>
@@ -181,9 +182,9 @@ namespace UnityEngine
             Input.Pressed.Clear();
             Input.Pressed.UnionWith(NextPresses);
             NextPresses.Clear();
-            foreach (MonoBehaviour b in Live<MonoBehaviour>()) if (b.isActiveAndEnabled) b.Call("Update");
+            foreach (MonoBehaviour b in Live<MonoBehaviour>()) if (b && b.isActiveAndEnabled) b.Call("Update");
             GUI.Drawn.Clear();
-            foreach (MonoBehaviour b in Live<MonoBehaviour>()) if (b.isActiveAndEnabled) b.Call("OnGUI");
+            foreach (MonoBehaviour b in Live<MonoBehaviour>()) if (b && b.isActiveAndEnabled) b.Call("OnGUI");
             Input.Pressed.Clear();
         }
 
@@ -222,8 +223,8 @@ namespace UnityEngine
             return (T)(Object)copy.GetComponent(original.GetType());
         }
 
-        public static T[] FindObjectsOfType<T>() where T : Component =>
-            GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g.Components.OfType<T>()).ToArray();
+        public static T[] FindObjectsOfType<T>(bool includeInactive = false) where T : Component =>
+            GameObject.All.Where(g => includeInactive || g.activeInHierarchy).SelectMany(g => g.Components.OfType<T>()).ToArray();
     }
 
     public sealed class GameObject : Object
