@@ -305,7 +305,8 @@ namespace SortAndSearchExample
                 output.Add($"search: [{field.text}{(field.isFocused ? "|" : "")}] " + string.Join(" ", new[] { "KeepOneToggle", "ColorToggle" }.Select(n => Label(n + "/Label")))
                     + (Named<RectTransform>("ThemeStudioBody").gameObject.activeSelf ? " | theme studio open" : ""));
             }
-            output.Add("accent: #" + ColorUtility.ToHtmlStringRGB(Named<TMP_Text>("SortModeBtn/Label").color));
+            TMP_Text accent = Named<TMP_Text>("SortModeBtn/Label");
+            if (accent != null) output.Add("accent: #" + ColorUtility.ToHtmlStringRGB(accent.color));
         }
     }
 
