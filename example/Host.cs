@@ -36,7 +36,7 @@ namespace SortAndSearchExample
             MovePlayer(0f, 0f);
         }
 
-        public static InventoryGui Gui => InventoryGui.instance;
+        private static InventoryGui Gui => InventoryGui.instance;
 
         /// <summary>Runs one command line and returns what it printed.</summary>
         public List<string> Run(string line)
@@ -108,7 +108,7 @@ namespace SortAndSearchExample
             Frames(1);
         }
 
-        public static void Frames(int count)
+        private static void Frames(int count)
         {
             for (int i = 0; i < count; i++) FrameDriver.Step(FrameSeconds);
         }
@@ -206,7 +206,7 @@ namespace SortAndSearchExample
         }
 
         /// <summary>The visible component of that object name; "Parent/Child" narrows by path.</summary>
-        public static T Visible<T>(string name) where T : Component =>
+        private static T Visible<T>(string name) where T : Component =>
             UnityEngine.Object.FindObjectsOfType<T>().FirstOrDefault(c => Shown(c) && ("/" + PathOf(c.transform)).EndsWith("/" + name))
             ?? throw new KeyNotFoundException($"no visible {name}");
 

@@ -18,12 +18,10 @@ namespace BepInEx
     {
         public string GUID { get; }
         public string Name { get; }
-        public Version Version { get; }
         public BepInPlugin(string GUID, string Name, string Version)
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = new Version(Version);
         }
     }
 
@@ -196,7 +194,5 @@ namespace BepInEx.Configuration
                 .Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k, true)).ToArray();
             return keys.Length == 0 ? new KeyboardShortcut(KeyCode.None) : new KeyboardShortcut(keys[0], keys.Skip(1).ToArray());
         }
-
-        public override string ToString() => string.Join(" + ", new[] { MainKey }.Concat(Modifiers ?? new KeyCode[0]));
     }
 }

@@ -78,8 +78,7 @@ public class Inventory
 
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
 
-    public int CountItems(string name, int quality = -1, bool matchWorldLevel = true) =>
-        m_inventory.Where(i => i.m_shared.m_name == name && (quality < 0 || i.m_quality == quality)).Sum(i => i.m_stack);
+    public int CountItems(string name) => m_inventory.Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack);
 
     public int FindFreeStackSpace(string name, float worldLevel) =>
         m_inventory.Where(i => i.m_shared.m_name == name && i.m_worldLevel >= worldLevel).Sum(i => i.m_shared.m_maxStackSize - i.m_stack);

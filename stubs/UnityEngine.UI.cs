@@ -68,7 +68,7 @@ namespace UnityEngine.UI
 
     public class Image : Graphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum Type { Simple, Sliced }
         public Sprite sprite { get; set; }
         public Type type { get; set; }
         public bool preserveAspect { get; set; }
@@ -76,19 +76,16 @@ namespace UnityEngine.UI
 
     public class RectMask2D : UIBehaviour { }
 
-    public struct SpriteState
-    {
-        public Sprite highlightedSprite, pressedSprite, selectedSprite, disabledSprite;
-    }
+    public struct SpriteState { }
 
     public struct ColorBlock
     {
-        public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor;
+        public Color normalColor, highlightedColor, pressedColor, selectedColor;
     }
 
     public struct Navigation
     {
-        public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
+        public enum Mode { None }
         public Mode mode;
     }
 
@@ -140,8 +137,7 @@ namespace UnityEngine.UI
         public RectTransform content { get; set; }
         public Scrollbar verticalScrollbar { get; set; }
         public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
-        public Vector2 velocity { get; private set; }
-        public void StopMovement() => velocity = Vector2.zero;
+        public void StopMovement() { }
     }
 
     public class LayoutElement : UIBehaviour

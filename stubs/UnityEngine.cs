@@ -10,12 +10,12 @@ namespace UnityEngine
 {
     public enum HideFlags { None = 0, HideAndDontSave = 61 }
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum FontStyle { Normal, Bold }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum TextureFormat { RGBA32 = 4 }
     public enum TextureWrapMode { Repeat, Clamp }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum SpriteMeshType { FullRect, Tight }
+    public enum FilterMode { Point, Bilinear }
+    public enum SpriteMeshType { FullRect }
 
     public enum KeyCode
     {
@@ -44,14 +44,12 @@ namespace UnityEngine
         public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
         public override bool Equals(object o) => o is Vector2 v && v == this;
         public override int GetHashCode() => (x, y).GetHashCode();
-        public override string ToString() => $"({x:0.##}, {y:0.##})";
     }
 
     public struct Vector3
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public static Vector3 zero => new Vector3(0f, 0f, 0f);
         public static Vector3 up => new Vector3(0f, 1f, 0f);
         public float sqrMagnitude => x * x + y * y + z * z;
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
@@ -102,7 +100,6 @@ namespace UnityEngine
         public float xMax => x + width;
         public float yMax => y + height;
         public Vector2 min => new Vector2(x, y);
-        public Vector2 max => new Vector2(xMax, yMax);
         public Vector2 size => new Vector2(width, height);
         public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
         public static bool operator ==(Rect a, Rect b) => a.x == b.x && a.y == b.y && a.width == b.width && a.height == b.height;
@@ -585,9 +582,8 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f, uint extrude = 0,
-            SpriteMeshType meshType = SpriteMeshType.FullRect, Vector4 border = default) => new Sprite { texture = texture };
+            SpriteMeshType meshType = SpriteMeshType.FullRect, Vector4 border = default) => new Sprite();
     }
 
     public class Shader : Object
