@@ -281,8 +281,9 @@ namespace SortAndSearchExample
 
         private static void Stock(Inventory inventory, List<string> output)
         {
-            output.Add(string.Join(", ", inventory.GetAllItems().GroupBy(i => Localization.instance.Localize(i.m_shared.m_name))
-                .Select(g => $"{g.Key} x{g.Sum(i => i.m_stack)}")) is var s && s.Length > 0 ? s : "(empty)");
+            string stock = string.Join(", ", inventory.GetAllItems().GroupBy(i => Localization.instance.Localize(i.m_shared.m_name))
+                .Select(g => $"{g.Key} x{g.Sum(i => i.m_stack)}"));
+            output.Add(stock.Length > 0 ? stock : "(empty)");
         }
 
         private static void ShowUi(List<string> output)

@@ -353,8 +353,7 @@ public class InventoryGui : MonoBehaviour
         RectTransform scroll = Node("Recipes", list, Vector2.zero, Vector2.one, Vector2.zero, new Vector2(-16f, 0f));
         scroll.gameObject.AddComponent<Image>().sprite = blank;
         scroll.gameObject.AddComponent<ScrollRect>();
-        m_recipeListRoot = Node("ListRoot", scroll, new Vector2(0f, 1f), Vector2.one, new Vector2(0f, -400f), Vector2.zero);
-        m_recipeListRoot.pivot = new Vector2(0.5f, 1f);
+        m_recipeListRoot = Node("ListRoot", scroll, new Vector2(0f, 1f), Vector2.one, new Vector2(0f, -400f), Vector2.zero, 0.5f, 1f);
         m_recipeListScroll = Node("RecipeScroll", list, new Vector2(1f, 0f), Vector2.one, new Vector2(-12f, 0f), Vector2.zero).gameObject.AddComponent<Scrollbar>();
         m_recipeListBaseSize = m_recipeListRoot.rect.height;
 
@@ -375,10 +374,11 @@ public class InventoryGui : MonoBehaviour
         Text("name", m_recipeElementPrefab.transform, "");
     }
 
-    private static RectTransform Node(string name, Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 offsetMin, Vector2 offsetMax)
+    private static RectTransform Node(string name, Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 offsetMin, Vector2 offsetMax, float pivotX = 0.5f, float pivotY = 0.5f)
     {
         RectTransform rt = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
         rt.SetParent(parent, false);
+        rt.pivot = new Vector2(pivotX, pivotY);
         rt.anchorMin = anchorMin;
         rt.anchorMax = anchorMax;
         rt.offsetMin = offsetMin;
@@ -396,8 +396,7 @@ public class InventoryGui : MonoBehaviour
 
     private static Button Tab(RectTransform strip, string label, float left, Sprite sprite)
     {
-        RectTransform rt = Node(label, strip, Vector2.zero, new Vector2(0f, 1f), new Vector2(left, 0f), new Vector2(left + 120f, 0f));
-        rt.pivot = new Vector2(0f, 0.5f);
+        RectTransform rt = Node(label, strip, Vector2.zero, new Vector2(0f, 1f), new Vector2(left, 0f), new Vector2(left + 120f, 0f), 0f);
         Image image = rt.gameObject.AddComponent<Image>();
         image.sprite = sprite;
         Button button = rt.gameObject.AddComponent<Button>();
