@@ -207,11 +207,11 @@ namespace SortAndSearchExample
 
         /// <summary>The visible component of that object name; "Parent/Child" narrows by path.</summary>
         private static T Visible<T>(string name) where T : Component =>
-            UnityEngine.Object.FindObjectsOfType<T>().FirstOrDefault(c => Shown(c) && ("/" + PathOf(c.transform)).EndsWith("/" + name))
-            ?? throw new KeyNotFoundException($"no visible {name}");
+            Named<T>(name, shownOnly: true) ?? throw new KeyNotFoundException($"no visible {name}");
 
-        private static T Named<T>(string name) where T : Component =>
-            UnityEngine.Object.FindObjectsOfType<T>(true).FirstOrDefault(c => ("/" + PathOf(c.transform)).EndsWith("/" + name));
+        private static T Named<T>(string name, bool shownOnly = false) where T : Component =>
+            UnityEngine.Object.FindObjectsOfType<T>(!shownOnly)
+                .FirstOrDefault(c => (!shownOnly || Shown(c)) && ("/" + PathOf(c.transform)).EndsWith("/" + name));
 
         private static string Plain(string rich) => Regex.Replace(rich ?? "", "<[^>]*>", "");
         private static string Label(string path) => Plain(Named<TMP_Text>(path)?.text);
