@@ -379,6 +379,7 @@ namespace RenlaBex.SortAndSearch
 
             int moved = 0;
             int skippedRemote = 0;
+            int skippedInUse = 0;
 
             foreach (ChestStock stock in entry.Chests)
             {
@@ -388,7 +389,7 @@ namespace RenlaBex.SortAndSearch
                 if (src == null || src == destContainer) continue;
 
                 // Only pull from chests nobody else has open right now.
-                if (IsContainerInUseByAnyone(src)) continue;
+                if (IsContainerInUseByAnyone(src)) { skippedInUse++; continue; }
                 if (!CanRead(src, playerId)) continue;
                 if (!CanWrite(src, playerId)) { skippedRemote++; continue; }
 
@@ -412,7 +413,7 @@ namespace RenlaBex.SortAndSearch
             }
             else if (skippedRemote > 0)
                 SetStatus(entry.LocalizedName + " is in a chest owned by another player right now (use Ping to locate it).");
-            else if (entry.TotalCount > 0 && keepInChest > 0 && entry.AvailableToPull == 0)
+            else if (entry.TotalCount > 0 && keepInChest > 0 && entry.AvailableToPull == 0 && skippedInUse == 0)
                 SetStatus("Keeping " + keepInChest + " in chest for Cybercrate (uncheck 'Keep " + keepInChest + "' to take last).");
             else
                 SetStatus("No room in " + destLabel + " (or chest in use) for " + entry.LocalizedName + ".");

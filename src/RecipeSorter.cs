@@ -458,7 +458,7 @@ namespace RenlaBex.SortAndSearch
             switch (ClassifyFood(shared))
             {
                 // The archetype's own stat dominates through the ×100 weight. Health 50 with
-                // stamina 20 scores 5020, and health 40 with stamina 60 scores 4060.
+                // stamina 20 scores 5020, and stamina 60 with health 40 scores 6040.
                 case FoodArchetype.Health:   return shared.m_food * 100f + shared.m_foodStamina;
                 case FoodArchetype.Stamina:  return shared.m_foodStamina * 100f + shared.m_food;
                 case FoodArchetype.Eitr:     return shared.m_foodEitr * 100f + shared.m_food + shared.m_foodStamina;
@@ -602,8 +602,8 @@ namespace RenlaBex.SortAndSearch
                         {
                             bool aArmor = a.Shared != null && IsArmor(a.Shared.m_itemType);
                             bool bArmor = b.Shared != null && IsArmor(b.Shared.m_itemType);
-                            // All armor shares group 300 here, so an Iron helmet (tier 40) sorts
-                            // before a Bronze chest (tier 30) even though the chest's slot rank is
+                            // All armor shares group 300 here, so an Iron chest (tier 40) sorts
+                            // before a Bronze helmet (tier 30) even though the helmet's slot rank is
                             // lower.
                             int aGroup = aArmor ? 300 : a.SmartGroup;
                             int bGroup = bArmor ? 300 : b.SmartGroup;

@@ -304,6 +304,7 @@ namespace RenlaBex.SortAndSearch
             ResultRows.Clear();
             StaleResultKeys.Clear();
             _baseQuery = "";
+            RecipeSorter.RecipeFilterText = "";
             _emptyResults = null;
             _resultsDestination = null;
             _initialized = false;
@@ -1657,7 +1658,7 @@ namespace RenlaBex.SortAndSearch
             }
         }
 
-        private static void UpdateKeepOneVisual()
+        internal static void UpdateKeepOneVisual()
         {
             if (_keepOneLabel == null) return;
             // The label shows the count actually kept, at least 1.

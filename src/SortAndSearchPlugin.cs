@@ -72,13 +72,14 @@ namespace RenlaBex.SortAndSearch
             UiThemeEffect = Config.Bind("Theme", "UiThemeEffect", "Pulse", "Solid, Pulse, Rainbow or Aurora.");
             UiThemeSpeed = Config.Bind("Theme", "UiThemeSpeed", 1f, "Effect speed: 0.5, 1 or 2.");
 
-            // A theme or glow change repaints the search UI; a change that alters scan results rescans.
+            // A theme or glow change repaints the search UI; a change that alters scan results rescans,
+            // and a new keep count also relabels the Keep toggle.
             CyberGlowIntensity.SettingChanged += (_, __) => SearchUI.RefreshAccentColor();
             UiThemeColor.SettingChanged += (_, __) => SearchUI.RefreshAccentColor();
             UiThemeEffect.SettingChanged += (_, __) => SearchUI.RefreshAccentColor();
             UiThemeSpeed.SettingChanged += (_, __) => SearchUI.RefreshAccentColor();
             SearchRadius.SettingChanged += (_, __) => SearchUI.MarkResultsDirty();
-            KeepInChest.SettingChanged += (_, __) => SearchUI.MarkResultsDirty();
+            KeepInChest.SettingChanged += (_, __) => { SearchUI.MarkResultsDirty(); SearchUI.UpdateKeepOneVisual(); };
             ShowFoodBadges.SettingChanged += (_, __) => SearchUI.MarkResultsDirty();
             ShowPingBeams.SettingChanged += (_, __) => SearchUI.MarkResultsDirty();
 

@@ -36,6 +36,9 @@ namespace SortAndSearch.Tests
             host.Do("type RecipeFilterInput bronze sword\nclose\nopen");
             Assert.Equal(12, Rows(host).Length);
             Assert.Contains("recipe bar: Smart Craft+ []", host.Do("show ui"));
+            // Unloaded with a filter typed, the next UI starts with an empty box and the whole list.
+            host.Do("type RecipeFilterInput bronze");
+            Assert.Equal(12, Rows(World.Example("key F6")).Length);
         }
 
         [Fact]

@@ -95,9 +95,11 @@ namespace SortAndSearch.Tests
         {
             Host host = World.Example("chest other piece_chest_wood 3 1 remote Resin:4\ntype BaseSearchInput helmet\nclick SearchRow_$item_helmetbronze/BagBtn");
             Assert.Equal("Keeping 1 in chest for Cybercrate (uncheck 'Keep 1' to take last).", host.Do("show status"));
+            Assert.Contains("[✓] Keep 3", host.Do("set BaseSearch.KeepInChest 3\nshow ui"));
             host.Do("type BaseSearchInput resin\nclick SearchRow_$item_resin/BagBtn");
             Assert.Equal("Resin is in a chest owned by another player right now (use Ping to locate it).", host.Do("show status"));
-            host.Do("chest busy piece_chest_wood 3 -1 inuse DeerHide:3\nclick KeepOneToggle\ntype BaseSearchInput deer\nclick SearchRow_$item_deerhide/BagBtn");
+            // With Keep on, a chest in use is the reason, not the keep.
+            host.Do("chest busy piece_chest_wood 3 -1 inuse DeerHide:3\ntype BaseSearchInput deer\nclick SearchRow_$item_deerhide/BagBtn");
             Assert.Equal("No room in Bag (or chest in use) for Deer Hide.", host.Do("show status"));
 
             host.Do("close\nchest synced RoboticInbox 0 1 syncing\nopen synced\nclick SearchRow_$item_deerhide/DestinationBtn");
