@@ -180,7 +180,7 @@ namespace RenlaBex.SortAndSearch
                 // Totals are per chest, keyed by shared name. The first stack seen becomes the
                 // sample used for the icon, prefab and filters.
                 Dictionary<string, int> counts = new Dictionary<string, int>(StringComparer.Ordinal);
-                Dictionary<string, ItemData> sampleM = new Dictionary<string, ItemData>(StringComparer.Ordinal);
+                Dictionary<string, ItemData> samples = new Dictionary<string, ItemData>(StringComparer.Ordinal);
                 for (int i = 0; i < items.Count; i++)
                 {
                     ItemData item = items[i];
@@ -190,7 +190,7 @@ namespace RenlaBex.SortAndSearch
                     if (!counts.TryGetValue(n, out old))
                     {
                         counts[n] = item.m_stack;
-                        sampleM[n] = item;
+                        samples[n] = item;
                     }
                     else
                         counts[n] = old + item.m_stack;
@@ -198,7 +198,7 @@ namespace RenlaBex.SortAndSearch
 
                 foreach (KeyValuePair<string, int> pair in counts)
                 {
-                    ItemData sample = sampleM[pair.Key];
+                    ItemData sample = samples[pair.Key];
                     ItemData.SharedData shared = sample.m_shared;
                     if (!MatchesCategoryTab(shared, tab)) continue;
 

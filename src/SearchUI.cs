@@ -1403,10 +1403,10 @@ namespace RenlaBex.SortAndSearch
             // decides whether a relayout is needed.
             int layoutSignature = (craftVisible ? 1 : 0) | (upgradeVisible ? 2 : 0) | (showSearchTab ? 4 : 0);
             Rect parentRect = parent.rect;
-            Rect cropRect = gui.m_crafting.rect;
+            Rect craftingRect = gui.m_crafting.rect;
             // This runs every Tick, so unless something that affects placement changed it costs
             // only a few comparisons.
-            if (!forceLayout && layoutSignature == _laidOutTabs && parentRect == _laidOutTabParentRect && cropRect == _laidOutCraftingRect) return;
+            if (!forceLayout && layoutSignature == _laidOutTabs && parentRect == _laidOutTabParentRect && craftingRect == _laidOutCraftingRect) return;
 
             // Measurements below must start from the vanilla geometry, not from the last
             // placement; otherwise each relayout would measure its own output.
@@ -1453,7 +1453,7 @@ namespace RenlaBex.SortAndSearch
 
             _laidOutTabs = layoutSignature;
             _laidOutTabParentRect = parentRect;
-            _laidOutCraftingRect = cropRect;
+            _laidOutCraftingRect = craftingRect;
 
             // The panel only appears with the search tab, so its top edge is fitted only then.
             if (!showSearchTab)
@@ -1467,7 +1467,7 @@ namespace RenlaBex.SortAndSearch
             // Pulls the panel top down to 6 units below the lowest tab. Example: crafting top at
             // 300 and tab bottom at 240 give offsetMax.y = -66. The Max(0) keeps the panel from
             // reaching above the crafting rect's top.
-            panelRT.offsetMax = new Vector2(panelRT.offsetMax.x, -Mathf.Max(0f, cropRect.yMax - tabBottom + 6f));
+            panelRT.offsetMax = new Vector2(panelRT.offsetMax.x, -Mathf.Max(0f, craftingRect.yMax - tabBottom + 6f));
         }
 
         private static void RefreshSearchResults()
