@@ -15,7 +15,7 @@ namespace RenlaBex.SortAndSearch
     /// </summary>
     internal static class SearchUI
     {
-        private static readonly Color ValheimGold = new Color(0.96f, 0.83f, 0.5f, 1f);
+        internal static readonly Color ValheimGold = new Color(0.96f, 0.83f, 0.5f, 1f);
         private static readonly Color ValheimText = new Color(0.94f, 0.92f, 0.87f, 1f);
         private static readonly Color ValheimMuted = new Color(0.73f, 0.76f, 0.8f, 1f);
         private static Color CyberCyan => SortAndSearchPlugin.GetAccentColor();
@@ -579,8 +579,8 @@ namespace RenlaBex.SortAndSearch
             // Last sibling so the panel draws over the vanilla recipe layer.
             _searchPanelRoot.transform.SetAsLastSibling();
             RectTransform panel = _searchPanelRoot.GetComponent<RectTransform>();
-            panel.anchorMin = new Vector2(0f, 0f);
-            panel.anchorMax = new Vector2(1f, 1f);
+            panel.anchorMin = Vector2.zero;
+            panel.anchorMax = Vector2.one;
             panel.pivot = new Vector2(0.5f, 0.5f);
             panel.offsetMin = new Vector2(12f, 12f);
             // Provisional top inset; ApplyTabVisibilityAndLayout resets offsetMax.y so the panel
@@ -698,7 +698,7 @@ namespace RenlaBex.SortAndSearch
             // anchoredPosition zero means scrolled to the top.
             _resultsContent.pivot = new Vector2(0.5f, 1f);
             _resultsContent.anchoredPosition = Vector2.zero;
-            _resultsContent.sizeDelta = new Vector2(0f, 0f);
+            _resultsContent.sizeDelta = Vector2.zero;
             VerticalLayoutGroup contentLayout = content.GetComponent<VerticalLayoutGroup>();
             contentLayout.spacing = 3f;
             contentLayout.padding = new RectOffset(2, 2, 2, 2);
@@ -1800,7 +1800,7 @@ namespace RenlaBex.SortAndSearch
             clearRT.sizeDelta = new Vector2(20f, 20f);
             clearRT.anchoredPosition = new Vector2(-3f, 0f);
             // Fully transparent but still a raycast target for the button.
-            clearObj.GetComponent<Image>().color = new Color(0f, 0f, 0f, 0f);
+            clearObj.GetComponent<Image>().color = Color.clear;
             TMP_Text xText = CreateText(clearObj.transform, "X", "×", 14f, CyberCyan, TextAlignmentOptions.Center);
             xText.fontStyle = FontStyles.Bold;
             StretchFill(xText.rectTransform);

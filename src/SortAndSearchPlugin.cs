@@ -118,7 +118,7 @@ namespace RenlaBex.SortAndSearch
                 case "orange": return new Color(1f, 0.58f, 0.2f, 1f);
                 case "pink": return new Color(1f, 0.45f, 0.8f, 1f);
                 case "white": return new Color(0.95f, 0.95f, 0.95f, 1f);
-                case "vanilla": return new Color(0.96f, 0.83f, 0.5f, 1f);
+                case "vanilla": return SearchUI.ValheimGold;
                 default: return new Color(0.43f, 0.96f, 1f, 1f);
             }
         }
