@@ -505,7 +505,7 @@ namespace RenlaBex.SortAndSearch
             layout.childForceExpandWidth = false;
             layout.childForceExpandHeight = true;
 
-            _sortModeButton = CreateValheimButton(_recipeBarRoot.transform, "SortModeBtn", "Smart", 52f, CyberCyan, out _sortModeLabel, out Image sortModeGlow);
+            _sortModeButton = CreateValheimButton(_recipeBarRoot.transform, "SortModeBtn", "Smart", 52f, CyberCyan, out _sortModeLabel, out _);
             _sortModeButton.onClick.AddListener(() =>
             {
                 RecipeSorter.CycleSortMode();
@@ -788,7 +788,7 @@ namespace RenlaBex.SortAndSearch
             TMP_Text title = CreateText(headerRow.transform, "ThemeTitle", "BASE THEME STUDIO", 15f, ValheimGold, TextAlignmentOptions.MidlineLeft);
             title.fontStyle = FontStyles.Bold;
             title.gameObject.AddComponent<LayoutElement>().flexibleWidth = 1f;
-            Button syncBtn = CreateValheimButton(headerRow.transform, "SyncAllBtn", "Sync All", 78f, CyberCyan, out TMP_Text syncLbl, out Image syncGlow);
+            Button syncBtn = CreateValheimButton(headerRow.transform, "SyncAllBtn", "Sync All", 78f, CyberCyan, out _, out _);
             syncBtn.onClick.AddListener(() =>
             {
                 // Pushes the selected target's color, effect and speed to every target.
@@ -796,7 +796,7 @@ namespace RenlaBex.SortAndSearch
                 ThemeBridge.SyncAll(ac, ae, asp);
                 RefreshThemeStudioVisuals();
             });
-            Button backBtn = CreateValheimButton(headerRow.transform, "BackToSearchBtn", "Back", 62f, ValheimText, out TMP_Text backLbl, out Image backGlow);
+            Button backBtn = CreateValheimButton(headerRow.transform, "BackToSearchBtn", "Back", 62f, ValheimText, out _, out _);
             backBtn.onClick.AddListener(() => SetThemeViewVisible(false));
 
             GameObject targetRow = CreateRow(body.transform, "ThemeTargetRow", 26f, 4f);
@@ -835,14 +835,14 @@ namespace RenlaBex.SortAndSearch
 
                 if (ThemeBridge.HasCrate)
                 {
-                    Button minus = CreateValheimButton(optRow.transform, "CrateGlowMinus", "-", 32f, ValheimText, out TMP_Text mlbl, out Image mgl, false);
+                    Button minus = CreateValheimButton(optRow.transform, "CrateGlowMinus", "-", 32f, ValheimText, out _, out _, false);
                     minus.onClick.AddListener(() => AdjustCrateGlow(-1f));
                     // Initial text; RefreshThemeStudioVisuals writes the real intensity.
                     _themeCrateGlowText = CreateText(optRow.transform, "CrateGlowVal", "Crate Glow: 3", 12.5f, ValheimText, TextAlignmentOptions.Center);
                     LayoutElement gle = _themeCrateGlowText.gameObject.AddComponent<LayoutElement>();
                     gle.minWidth = 92f;
                     gle.preferredWidth = 104f;
-                    Button plus = CreateValheimButton(optRow.transform, "CrateGlowPlus", "+", 32f, ValheimText, out TMP_Text plbl, out Image pgl, false);
+                    Button plus = CreateValheimButton(optRow.transform, "CrateGlowPlus", "+", 32f, ValheimText, out _, out _, false);
                     plus.onClick.AddListener(() => AdjustCrateGlow(1f));
                 }
 
@@ -1576,9 +1576,9 @@ namespace RenlaBex.SortAndSearch
             stats.gameObject.AddComponent<LayoutElement>().preferredHeight = 14f;
 
             // Three buttons: Bag / Chest / Ping.
-            Button bagBtn = CreateValheimButton(row.transform, "BagBtn", "Bag", 50f, CyberCyan, out TMP_Text bagLabel, out Image bagGlow, false);
-            Button chestBtn = CreateValheimButton(row.transform, "DestinationBtn", "Chest", 58f, ValheimGold, out TMP_Text destinationLabel, out Image chestGlow, false);
-            Button pingBtn = CreateValheimButton(row.transform, "PingBtn", "Ping", 44f, ValheimText, out TMP_Text pingLabel, out Image pingGlow, false);
+            Button bagBtn = CreateValheimButton(row.transform, "BagBtn", "Bag", 50f, CyberCyan, out TMP_Text bagLabel, out _, false);
+            Button chestBtn = CreateValheimButton(row.transform, "DestinationBtn", "Chest", 58f, ValheimGold, out TMP_Text destinationLabel, out _, false);
+            Button pingBtn = CreateValheimButton(row.transform, "PingBtn", "Ping", 44f, ValheimText, out _, out _, false);
             bagBtn.GetComponent<LayoutElement>().minHeight = RecipeBarHeight;
             chestBtn.GetComponent<LayoutElement>().minHeight = RecipeBarHeight;
             pingBtn.GetComponent<LayoutElement>().minHeight = RecipeBarHeight;
