@@ -11,7 +11,7 @@ namespace RenlaBex.SortAndSearch
     [HarmonyPatch(typeof(InventoryGui), "UpdateRecipeList")]
     internal static class InventoryGui_UpdateRecipeList_Patch
     {
-        // Prefix: filter the source recipe list in place before the vanilla method enumerates it.
+        // Prefix: hand the vanilla method a filtered copy of the recipe list before it enumerates it.
         // Passing by ref means we can both drop entries and rely on the game's own UpdateRecipeList
         // to materialize RecipeDataPair entries from the now-shorter list.
         static void Prefix(ref List<Recipe> recipes)
